@@ -63,12 +63,12 @@ internal static class RimeHost {
   private static object Snapshot(UIntPtr session, bool handled) {
     var commit = new Commit { Size = DataSize<Commit>() };
     string text = "";
-    if (RimeGetCommit(session, ref commit) == 0) {
+    if (RimeGetCommit(session, ref commit) != 0) {
       try { text = ReadUtf8(commit.Text); } finally { RimeFreeCommit(ref commit); } }
     var context = new Context { Size = DataSize<Context>() };
     List<string> candidates = new List<string>();
     string preedit = ""; int highlighted = 0, page = 0; bool lastPage = true;
-    if (RimeGetContext(session, ref context) == 0) {
+    if (RimeGetContext(session, ref context) != 0) {
       try {
         preedit = ReadUtf8(context.Composition.Preedit);
         highlighted = context.Menu.Highlighted; page = context.Menu.Page; lastPage = context.Menu.LastPage != 0;
