@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using System.Web.Script.Serialization; using Microsoft.Win32; using Xunit;
+using System; using System.Collections.Generic; using System.IO; using System.Text; using System.Web.Script.Serialization; using Microsoft.Win32; using Xunit;
 public class MaintenanceTests {
  readonly Installed installed=new Installed();
  int Maintenance(params string[] args){ return installed.Run(installed.Current("ObneRelMaintenance.exe"),args); }
