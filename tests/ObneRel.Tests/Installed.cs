@@ -1,10 +1,11 @@
 using System; using System.Diagnostics; using System.IO; using System.Linq; using System.Security.Cryptography; using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-// An installed copy laid out by the Setup stand-in, and the built programs run as processes with their own LOCALAPPDATA and temp folder.
+// A test folder with an installed copy laid out by the Setup stand-in, and the built programs run as processes with their own LOCALAPPDATA and temp folder.
 sealed class Installed {
  public static readonly string Bin=AppDomain.CurrentDomain.BaseDirectory;
  public readonly string Dir=Path.Combine(Path.GetTempPath(),"obnerel-test-"+Guid.NewGuid().ToString("N")), Root, Local, Updates;
- public Installed(){ Root=Path.Combine(Dir,"root"); Local=Path.Combine(Dir,"local"); Updates=Path.Combine(Local,"ObneRelClient","updates"); Directory.CreateDirectory(Updates); Assert.Equal(0,Run(Path.Combine(Bin,"Setup.exe"),Root)); }
+ public Installed(){ Root=Path.Combine(Dir,"root"); Local=Path.Combine(Dir,"local"); Updates=Path.Combine(Local,"ObneRelClient","updates"); Directory.CreateDirectory(Updates); }
+ public Installed Setup(){ Assert.Equal(0,Run(Path.Combine(Bin,"Setup.exe"),Root)); return this; }
  public string Current(string program){ return Path.Combine(Root,"current",program); }
  public Process Start(string exe,params string[] args){
   var info=new ProcessStartInfo(exe,string.Join(" ",args.Select(a=>"\""+a+"\""))){UseShellExecute=false,RedirectStandardInput=true,RedirectStandardOutput=true};

@@ -1,12 +1,13 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Web.Script.Serialization; using Xunit;
 public class LauncherTests {
- readonly Installed installed=new Installed();
+ readonly Installed installed=new Installed().Setup();
  readonly JavaScriptSerializer json=new JavaScriptSerializer();
  string Health { get { return Path.Combine(installed.Updates,"health"); } }
  string PlanFile { get { return Path.Combine(installed.Updates,"install-plan.json"); } }
  Dictionary<string,object> Plan(){ return json.Deserialize<Dictionary<string,object>>(File.ReadAllText(PlanFile)); }
- Dictionary<string,object> WritePlan(){
+ Dictionary<string,object> WritePlan(Dictionary<string,object> rollback=null){
   var plan=new Dictionary<string,object>{{"root",installed.Root},{"requested",true},{"health_token",Guid.NewGuid().ToString("N")},{"target_version","1.0.0"},{"minimum_version","0.9.0"}};
+  if(rollback!=null) plan["rollback"]=rollback;
   File.WriteAllText(PlanFile,json.Serialize(plan)); return plan; }
  string Supervised(Func<bool> healthy,params string[] args){
   using(var launcher=installed.Start(installed.Current("ObneRelLauncher.exe"),args)){
@@ -30,9 +31,7 @@ public class LauncherTests {
   Directory.CreateDirectory(downloads); Directory.CreateDirectory(recovery);
   string package=Path.Combine(downloads,"ObneRel-0.9.0-stable-full.nupkg"), engine=Path.Combine(recovery,"Update.exe"), manifest=Path.Combine(recovery,"sq.version");
   File.WriteAllText(package,"package"); File.Copy(Path.Combine(installed.Root,"Update.exe"),engine); File.WriteAllText(manifest,"manifest");
-  var plan=WritePlan();
-  plan["rollback"]=new Dictionary<string,object>{{"version","0.9.0"},{"path",package},{"size",7},{"sha256",Installed.Sha(package)},{"engine_path",engine},{"engine_sha256",Installed.Sha(engine)},{"manifest_path",manifest},{"manifest_sha256",Installed.Sha(manifest)}};
-  File.WriteAllText(PlanFile,json.Serialize(plan));
+  WritePlan(new Dictionary<string,object>{{"version","0.9.0"},{"path",package},{"size",7},{"sha256",Installed.Sha(package)},{"engine_path",engine},{"engine_sha256",Installed.Sha(engine)},{"manifest_path",manifest},{"manifest_sha256",Installed.Sha(manifest)}});
   var output=Supervised(()=>true);
   Assert.Contains("apply --package "+package+" --rootDir "+installed.Root,output);
   Assert.True(File.Exists(Path.Combine(installed.Updates,"rollback-notice.txt")));

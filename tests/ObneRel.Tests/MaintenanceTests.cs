@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using System.IO; using System.Text; using System.Web.Script.Serialization; using Microsoft.Win32; using Xunit;
 public class MaintenanceTests {
- readonly Installed installed=new Installed();
+ readonly Installed installed=new Installed().Setup();
  int Maintenance(params string[] args){ return installed.Run(installed.Current("ObneRelMaintenance.exe"),args); }
  string Junk(){ var junk=Path.Combine(installed.Dir,"junk"); Directory.CreateDirectory(junk); File.WriteAllText(Path.Combine(junk,"file.txt"),"x"); return junk; }
 
