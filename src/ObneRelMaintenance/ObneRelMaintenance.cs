@@ -49,8 +49,8 @@ internal static class ObneRelMaintenance
             if (args.Length < 2 || args[0] != "--uninstall") return 1;
             string root = Path.GetFullPath(args[1]);
             if (!InstallGuard.SafeRoot(root)) return 1;
-            string u = Path.Combine(root, "uninstall", "unins000.exe");
-            if (!File.Exists(u) || !File.Exists(Path.Combine(root, "bread-dog-install.json"))) return 1;
+            string innoUninstaller = Path.Combine(root, "uninstall", "unins000.exe");
+            if (!File.Exists(innoUninstaller) || !File.Exists(Path.Combine(root, "bread-dog-install.json"))) return 1;
             string reason;
             if (!InstallGuard.MayProceed(root, out reason))
             {
@@ -70,7 +70,7 @@ internal static class ObneRelMaintenance
             }
             var innoArgs = "/NORESTART" + (args.Contains("--quiet") ? " /VERYSILENT /SUPPRESSMSGBOXES" : "");
             var machine = InstallGuard.InstallationHive(root) == Registry.LocalMachine;
-            var startInfo = new ProcessStartInfo(u, innoArgs) { UseShellExecute = machine, WorkingDirectory = maintenanceDir };
+            var startInfo = new ProcessStartInfo(innoUninstaller, innoArgs) { UseShellExecute = machine, WorkingDirectory = maintenanceDir };
             if (machine) startInfo.Verb = "runas";
             else { startInfo.CreateNoWindow = true; startInfo.WindowStyle = ProcessWindowStyle.Hidden; }
             using (var process = Process.Start(startInfo))
@@ -91,15 +91,15 @@ internal static class InstallGuard
     public static string LocalData { get { return Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
     public static string Quote(string text)
     {
-        var b = new StringBuilder("\"");
+        var builder = new StringBuilder("\"");
         int slashes = 0;
         foreach (var character in text)
         {
-            if (character == '\\') slashes++; else { b.Append('\\', character == '"' ? slashes * 2 + 1 : slashes); b.Append(character); slashes = 0; }
+            if (character == '\\') slashes++; else { builder.Append('\\', character == '"' ? slashes * 2 + 1 : slashes); builder.Append(character); slashes = 0; }
         }
-        b.Append('\\', slashes * 2);
-        b.Append('"');
-        return b.ToString();
+        builder.Append('\\', slashes * 2);
+        builder.Append('"');
+        return builder.ToString();
     }
     public static string Hash(string path)
      { using (var h = SHA256.Create()) using (var s = File.OpenRead(path)) return BitConverter.ToString(h.ComputeHash(s)).Replace("-", "").ToLowerInvariant(); }
@@ -112,8 +112,8 @@ internal static class InstallGuard
     {
         root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         if (string.Equals(root, Path.GetPathRoot(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) return false;
-        for (var queue = new DirectoryInfo(root); queue != null; queue = queue.Parent)
-            if (queue.Exists && (queue.Attributes & FileAttributes.ReparsePoint) != 0) return false;
+        for (var directory = new DirectoryInfo(root); directory != null; directory = directory.Parent)
+            if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0) return false;
         foreach (var protectedPath in new[] { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), LocalData,
             Environment.GetFolderPath(Environment.SpecialFolder.Personal), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
@@ -199,8 +199,8 @@ internal static class InstallGuard
     [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Top-level helper must return explicit code.")]
     public static int PrepareUpdate(string request)
     {
-        string jobParent = Path.GetDirectoryName(Path.GetFullPath(request));
-        var job = new DirectoryInfo(jobParent);
+        string jobDirectory = Path.GetDirectoryName(Path.GetFullPath(request));
+        var job = new DirectoryInfo(jobDirectory);
         if (job.Name.Length != 32 || job.Name.Any(c => !"0123456789abcdef".Contains(c)) || job.Parent == null || job.Parent.Name != "handoff" ||
             job.Parent.Parent == null || job.Parent.Parent.Name != "updates" || job.Parent.Parent.Parent == null || job.Parent.Parent.Parent.Name != "ObneRelClient")
             return 3;
@@ -210,13 +210,13 @@ internal static class InstallGuard
         {
             if (Path.GetFileName(request) != "request.json" ||
                 new FileInfo(request).Length > 8192 ||
-                Path.GetFileName(Path.GetDirectoryName(jobParent)) != "handoff") return 3;
+                Path.GetFileName(Path.GetDirectoryName(jobDirectory)) != "handoff") return 3;
             var fields = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(request));
             if (fields.Count != 6) return 3;
             string root = Path.GetFullPath(Convert.ToString(fields["root"]));
             if (!SafeRoot(root) || !File.Exists(Path.Combine(root, "bread-dog-install.json"))) return 3;
             if (!File.Exists(Path.Combine(root, "Update.exe"))) return 3;
-            var expectedPackages = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(jobParent)), "packages",
+            var expectedPackages = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(jobDirectory)), "packages",
                 Prefix(root).Substring("Local\\ObneRel-".Length));
             string packages = Path.GetFullPath(Convert.ToString(fields["packages"]));
             if (!string.Equals(packages, expectedPackages, StringComparison.OrdinalIgnoreCase)) return 3;
@@ -231,8 +231,8 @@ internal static class InstallGuard
             using (parent)
             {
                 _ = parent.Handle;
-                UpdateReady(jobParent, true);
-                string control = Path.Combine(jobParent, "control");
+                UpdateReady(jobDirectory, true);
+                string control = Path.Combine(jobDirectory, "control");
                 var commitWait = DateTime.UtcNow.AddSeconds(90);
                 while (!parent.HasExited && DateTime.UtcNow < commitWait)
                 {
@@ -251,13 +251,13 @@ internal static class InstallGuard
             using (var update = Run(Path.Combine(root, "Update.exe"), args, root))
             {
                 update.WaitForExit();
-                File.WriteAllText(Path.Combine(jobParent, "result.json"), new JavaScriptSerializer().Serialize(new { code = update.ExitCode }), new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(jobDirectory, "result.json"), new JavaScriptSerializer().Serialize(new { code = update.ExitCode }), new UTF8Encoding(false));
                 return update.ExitCode;
             }
         }
         catch
         {
-            try { UpdateReady(jobParent, false); } catch { }
+            try { UpdateReady(jobDirectory, false); } catch { }
             return 1;
         }
     }
