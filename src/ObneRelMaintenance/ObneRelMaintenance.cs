@@ -31,10 +31,10 @@ internal static class ObneRelMaintenance
                 if (args[0] == "--check-install" && args.Length >= 3)
                 {
                     string installedExe = Path.Combine(candidateRoot, "current", "ObneRel.exe");
-                    System.Version installed,
+                    Version installed,
                         offered;
-                    if (File.Exists(installedExe) && System.Version.TryParse(FileVersionInfo.GetVersionInfo(installedExe).ProductVersion,
-                        out installed) && System.Version.TryParse(args[2], out offered) && installed > offered) return 4;
+                    if (File.Exists(installedExe) && Version.TryParse(FileVersionInfo.GetVersionInfo(installedExe).ProductVersion,
+                        out installed) && Version.TryParse(args[2], out offered) && installed > offered) return 4;
                 }
 
                 return InstallGuard.MayProceed(candidateRoot, out candidateReason) ? 0 : 2;
@@ -168,19 +168,18 @@ internal static class InstallGuard
     public static bool MayProceed(string root, out string reason)
     {
         reason = "";
-        var prefix = InstallGuard.Prefix(root);
+        var prefix = Prefix(root);
         try
         {
             using (EventWaitHandle busy = EventWaitHandle.OpenExisting(prefix + "-busy")) if (busy.WaitOne(0)) { reason = "请先结束面试或生成任务，再安装或卸载。"; return false; }
         }
         catch (WaitHandleCannotBeOpenedException) { }
-        EventWaitHandle close;
-        try { close = EventWaitHandle.OpenExisting(prefix + "-close"); using (close) close.Set(); } catch (WaitHandleCannotBeOpenedException) { }
+        try { using (var close = EventWaitHandle.OpenExisting(prefix + "-close")) close.Set(); } catch (WaitHandleCannotBeOpenedException) { }
         var deadline = DateTime.UtcNow.AddSeconds(10);
         {
             while (DateTime.UtcNow < deadline)
             {
-                try { Mutex main = Mutex.OpenExisting(prefix + "-main"); using (main) { bool owner = false; try { owner = main.WaitOne(0); } catch (AbandonedMutexException) { owner = true; } if (owner) { main.ReleaseMutex(); return true; } } }
+                try { using (var main = Mutex.OpenExisting(prefix + "-main")) { bool owner = false; try { owner = main.WaitOne(0); } catch (AbandonedMutexException) { owner = true; } if (owner) { main.ReleaseMutex(); return true; } } }
                 catch (WaitHandleCannotBeOpenedException) { return true; }
                 Thread.Sleep(100);
             }
@@ -227,8 +226,7 @@ internal static class InstallGuard
             if (digest.Length != 64 || new FileInfo(archive).Length != Convert.ToInt64(fields["size"]) || Hash(archive) != digest) return 3;
             int parentPid = Convert.ToInt32(fields["parent_pid"]);
             if (parentPid == Process.GetCurrentProcess().Id) return 3;
-            var parent = Process.GetProcessById(parentPid);
-            using (parent)
+            using (var parent = Process.GetProcessById(parentPid))
             {
                 _ = parent.Handle;
                 UpdateReady(jobDirectory, true);
@@ -280,10 +278,10 @@ internal static class InstallGuard
             if (Convert.ToString(linkType.InvokeMember("IconLocation", BindingFlags.GetProperty, null, link, null)) == desired) return;
             linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { desired });
             linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
-            InstallGuard.SHChangeNotify(0x00002000, 0x0005, shortcut, IntPtr.Zero);
+            SHChangeNotify(0x00002000, 0x0005, shortcut, IntPtr.Zero);
         }
         catch { }
-        finally { if (link != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link); if (shell != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
+        finally { if (link != null) Marshal.FinalReleaseComObject(link); if (shell != null) Marshal.FinalReleaseComObject(shell); }
     }
 
     public static void RefreshShortcutIcons(string root)
@@ -302,14 +300,14 @@ internal static class InstallGuard
         string current = Path.Combine(root, "current");
         string copy = Path.Combine(root, "ObneRelMaintenance.exe");
         string origin = Path.Combine(current, "ObneRelMaintenance.exe");
-        if (!File.Exists(copy) || InstallGuard.Hash(origin) != InstallGuard.Hash(copy)) File.Copy(origin, copy, true);
+        if (!File.Exists(copy) || Hash(origin) != Hash(copy)) File.Copy(origin, copy, true);
         if (!File.Exists(Path.Combine(root, "bread-dog-install.json")) || !File.Exists(Path.Combine(root, "uninstall", "unins000.exe"))) throw new InvalidOperationException();
         string baseKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
-        var hive = InstallGuard.InstallationHive(root); if (hive == null) throw new InvalidOperationException();
+        var hive = InstallationHive(root); if (hive == null) throw new InvalidOperationException();
         using (var key = hive.OpenSubKey(baseKey + "ObneRel_is1", true))
         {
             if (key == null) throw new InvalidOperationException();
-            string command = InstallGuard.Quote(copy) + " --uninstall " + InstallGuard.Quote(root);
+            string command = Quote(copy) + " --uninstall " + Quote(root);
             key.SetValue("UninstallString", command); key.SetValue("QuietUninstallString", command + " --quiet");
             key.SetValue("DisplayIcon", Path.Combine(current, "ObneRel.exe"));
             key.SetValue("DisplayVersion", FileVersionInfo.GetVersionInfo(Path.Combine(current, "ObneRel.exe")).ProductVersion);

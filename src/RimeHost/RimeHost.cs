@@ -77,7 +77,7 @@ internal static class RimeHost {
           var item = (Candidate)Marshal.PtrToStructure(IntPtr.Add(context.Menu.Candidates, i * stride), typeof(Candidate));
           candidates.Add(ReadUtf8(item.Text)); }
       } finally { RimeFreeContext(ref context); } }
-    return new { handled, commit = text, preedit, highlighted, page, lastPage, candidates = candidates };
+    return new { handled, commit = text, preedit, highlighted, page, lastPage, candidates };
   }
   private static int Main(string[] args) {
     if (args.Length != 2 || !System.IO.Directory.Exists(args[0]) || !System.IO.Directory.Exists(args[1])) return 2;
