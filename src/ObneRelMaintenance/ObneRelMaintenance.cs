@@ -186,7 +186,7 @@ internal static class InstallGuard
             reason = "软件尚未退出，请保存资料后重试。"; return false;
         }
     }
-    public static Process Run(string exe, string args, string root) { return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = root }); }
+    public static Process Run(string exe, string args, string cwd) { return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = cwd }); }
     private static void UpdateReady(string job, bool ok)
     {
         var path = Path.Combine(job, "ready.json");
